@@ -41,6 +41,7 @@ public class EidTests
     public void StatusCountsCardsAndEids()
     {
         using var host = new HostProcess();
+        WaitForCards(host, 0);
         using var eid = VirtualCard(35963, eid: true);
         using var other = VirtualCard(35964, eid: false);
         var status = WaitForCards(host, 2);
@@ -54,6 +55,7 @@ public class EidTests
     public void ReadEidGivesIdentityAddressAndPhoto()
     {
         using var host = new HostProcess();
+        WaitForCards(host, 0);
         using var eid = VirtualCard(35963, eid: true);
         WaitForCards(host, 1);
 
