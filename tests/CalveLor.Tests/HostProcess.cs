@@ -22,6 +22,7 @@ internal sealed class HostProcess : IDisposable
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
+            Environment = { ["LD_LIBRARY_PATH"] = Path.Combine(RepoRoot, "stubs", "winspool") },
         };
         _process = Process.Start(start)!;
         new Thread(ReadFrames) { IsBackground = true }.Start();
