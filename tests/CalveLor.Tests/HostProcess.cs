@@ -41,8 +41,8 @@ internal sealed class HostProcess : IDisposable
         _process.StandardInput.BaseStream.Flush();
     }
 
-    public JsonElement Receive(int seconds = 60) =>
-        _frames.TryTake(out var frame, TimeSpan.FromSeconds(seconds))
+    public JsonElement Receive() =>
+        _frames.TryTake(out var frame, TimeSpan.FromSeconds(60))
             ? frame
             : throw new TimeoutException("geen frame van de host");
 
