@@ -56,11 +56,11 @@ internal static class PdfPrinting
             // daarom geven we het pad vooraf mee.
             string? previewFile = null;
             // Any printer whose name contains PDF is treated as print-to-file and written to a
-            // timestamped file in the temp folder; two jobs in the same second use the same name.
+            // timestamped file in the temp folder; the Guid keeps two jobs in the same second apart.
             if (printerName.Contains("PDF", StringComparison.OrdinalIgnoreCase))
             {
                 previewFile = Path.Combine(
-                    Path.GetTempPath(), $"TorveNo-{DateTime.Now:yyyyMMdd-HHmmss}.pdf");
+                    Path.GetTempPath(), $"TorveNo-{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.pdf");
                 printDoc.PrinterSettings.PrintToFile = true;
                 printDoc.PrinterSettings.PrintFileName = previewFile;
             }

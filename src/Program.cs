@@ -157,6 +157,7 @@ internal static class Program
         catch (Exception e)
         {
             Log("monitor start: " + e.Message);
+            monitor.Dispose(); // geen lek van monitor en context bij een nieuwe poging
         }
     }
 
