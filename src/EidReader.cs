@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Text;
 using PCSC;
 using PCSC.Iso7816;
@@ -272,7 +271,7 @@ public static class EidReader
             }
 
             // A repeated tag overwrites the earlier value.
-            result[tag] = data[i..( i + len)];
+            result[tag] = data[i..(i + len)];
             i += len;
         }
 
