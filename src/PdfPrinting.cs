@@ -19,7 +19,6 @@ internal static class PdfPrinting
     /// print-naar-bestand driver ("Microsoft Print to PDF"), anders null.</summary>
     public static string? PrintPdf(string printerName, byte[] pdfBytes)
     {
-        var docLib = DocLib.Instance;
         // PDF units are 72 per inch, so the scale is about 2.78; a 1-inch page becomes 200 px.
         double scale = RenderDpi / 72.0;
         var pages = new List<Bitmap>();
@@ -27,7 +26,7 @@ internal static class PdfPrinting
         try
         {
             // All pages are rendered before printing, so a render failure prints nothing.
-            using (var reader = docLib.GetDocReader(pdfBytes, new PageDimensions(scale)))
+            using (var reader = DocLib.Instance.GetDocReader(pdfBytes, new PageDimensions(scale)))
             {
                 int count = reader.GetPageCount();
                 for (int i = 0; i < count; i++)
